@@ -1,0 +1,4 @@
+namespace WinPlayerBuildProgram.Data
+{
+    public record WinPlayerBuildConfig(string VariationFolder, bool CopyPdbFiles, bool ServerPlayer);
+}
