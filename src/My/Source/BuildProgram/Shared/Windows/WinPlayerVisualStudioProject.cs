@@ -27,7 +27,7 @@ namespace WinPlayerBuildProgram
         {
             var projects = new (string Name, string Path, string Guid)[]
             {
-                (productName, $@"{productName}\{productName}.vcxproj", Guid: "{7A1F3C52-5B8E-4D1A-8E6F-2C9B0D4E5F61}"),
+                (productName, $@"{productName}\{productName}.vcxproj", "{7A1F3C52-5B8E-4D1A-8E6F-2C9B0D4E5F61}"),
                 ("UnityPlayerStub", @"UnityPlayerStub\UnityPlayerStub.vcxproj", "{C5D2E8A4-1F3B-4A6C-9D7E-8B0F1A2C3D45}"),
                 ("Il2CppOutputProject", @"Il2CppOutputProject\Il2CppOutputProject.vcxproj", k_Il2CppProjectGuid),
             }.Take(useIl2Cpp ? 3 : 2);
