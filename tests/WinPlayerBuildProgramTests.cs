@@ -93,9 +93,10 @@ public class WinPlayerBuildProgramTests : IDisposable
         AssertHolds("Il2Cpp/Il2CppOutputProject/Il2CppOutputProject.vcxproj", "--platform=WindowsDesktop", "UNITY_STANDALONE_WIN;", @"<ClInclude Include=""IL2CPP\libil2cpp\il2cpp-api.h"" />", @"<ClCompile Include=""Source\il2cppOutput\Assembly-CSharp.cpp"" />");
         AssertHolds("Il2Cpp/Il2CppOutputProject/Il2CppOutputProject.vcxproj.filters", @"<Filter Include=""IL2CPP\external"" />", @"<Filter>IL2CPP\libil2cpp\vm</Filter>");
 
-        Run("Mono", Solution, ("WinPlayerBuildConfig.ServerPlayer", true));
-        Assert.DoesNotMatch("Il2CppOutputProject|MasterWithLTCG", File.ReadAllText($"{m_Temp}/Mono/Game.sln"));
-        AssertHolds("Mono/Game.sln", "server");
+        Run("Mono", Solution, ("WinPlayerBuildConfig.ServerPlayer", true), ("PlayerBuildConfig.ProductName", "A&B"));
+        Assert.DoesNotMatch("Il2CppOutputProject|MasterWithLTCG", File.ReadAllText($"{m_Temp}/Mono/A&B.sln"));
+        AssertHolds("Mono/A&B.sln", "server");
+        System.Xml.Linq.XDocument.Load($"{m_Temp}/Mono/UnityCommon.props");
         Assert.False(Directory.Exists($"{m_Temp}/Mono/build/bin/x64"));
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Security;
 using NiceIO;
 using PlayerBuildProgramLibrary;
 
@@ -44,11 +45,11 @@ namespace WinPlayerBuildProgram
         public static string GetProjectPropsFileContents(string productName, bool useIl2Cpp) => $$"""
             <Project xmlns="http://schemas.microsoft.com/developer/msbuild/2003">
               <PropertyGroup>
-                <UnityProductName>{{productName}}</UnityProductName>
+                <UnityProductName>{{SecurityElement.Escape(productName)}}</UnityProductName>
                 <UnityScriptingBackend>{{(useIl2Cpp ? "il2cpp" : "mono")}}</UnityScriptingBackend>
                 <UnityPlatform>$(Platform.Replace('Win32', 'x86'))</UnityPlatform>
                 <OutDir>$(MSBuildThisFileDirectory)build\bin\$(UnityPlatform)\$(Configuration)\</OutDir>
-                <UnityPlayerDataDir>$(MSBuildThisFileDirectory)build\bin\{{productName}}_Data\</UnityPlayerDataDir>
+                <UnityPlayerDataDir>$(MSBuildThisFileDirectory)build\bin\{{SecurityElement.Escape(productName)}}_Data\</UnityPlayerDataDir>
               </PropertyGroup>
             </Project>
 
