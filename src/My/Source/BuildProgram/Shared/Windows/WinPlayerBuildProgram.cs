@@ -22,7 +22,7 @@ namespace WinPlayerBuildProgram
                     : $"{DestinationPath.Parent}/{DestinationPath.FileNameWithoutExtension}_Data";
 
         protected override NPath PlayerPluginsDir => $"{PlayerDataDir}/Plugins";
-        protected override NPath BurstPluginPath => (NPath)(PlayerBuildConfig.StagingArea + "/Data/Plugins");
+        protected override NPath BurstPluginPath => PlayerBuildConfig.StagingArea + "/Data/Plugins";
         protected override NPath PlayerLibDir => DestinationPath.Parent;
         protected override NPath BaseLibDir => VariationDir;
         protected override NPath GeneratedCodeLibraryExtension { get; } = ".dll";
