@@ -143,7 +143,7 @@ namespace WinPlayerBuildProgram
 
             if (PlayerBuildConfig.UseIl2Cpp)
             {
-                var il2Cpp = SetupIl2Cpp($"{GameAssemblyName}");
+                var il2Cpp = SetupIl2Cpp(GameAssemblyName);
                 var il2CppProjectDir = $"{IdeProjectRootDirectory}/Il2CppOutputProject";
                 var cppCompileCommandLine = il2Cpp.BuildLogic.IL2CPPCompileCppCommandLineFor(il2Cpp.Il2CppData.CompilationRequest, il2Cpp.Il2CppData.SettingsForConversionAndCompilation);
                 var runtimeLibraryFiles = new[] { "build", "external", "libil2cpp" }.SelectMany(dir => FilesHelper.SetupCopyOfExistingFilesInDirectory($"{il2CppProjectDir}/IL2CPP/{dir}", $"{EditorConfig.Il2CppDir}/{dir}")).ToArray();
@@ -157,7 +157,7 @@ namespace WinPlayerBuildProgram
                 il2cppBuildFiles.AddRange(runtimeLibraryFiles);
                 il2cppBuildFiles.AddRange(il2CppGeneratedFiles);
                 il2cppBuildFiles.Add(FilesHelper.SetupCopyFileTo($"{il2CppProjectDir}/IL2CPP", $"{EditorConfig.Il2CppDir}/il2cpp_root"));
-                il2cppBuildFiles.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{IdeProjectRootDirectory}/{PlayerBuildConfig.ProductName}/Managed", $"{LinkerOutput}"));
+                il2cppBuildFiles.AddRange(FilesHelper.SetupCopyOfGeneratedFilesInDirectory($"{IdeProjectRootDirectory}/{PlayerBuildConfig.ProductName}/Managed", LinkerOutput));
                 il2cppBuildFiles.Add(TextFile.Setup($"{IdeProjectRootDirectory}/Il2CppOutputProject/Il2CppOutputProject.vcxproj.filters", WinPlayerVisualStudioProject.GetProjectFiltersFileContents(visualStudioSourceFiles, il2CppProjectDir)));
                 il2cppBuildFiles.Add(TextFile.Setup($"{IdeProjectRootDirectory}/Il2CppOutputProject/Il2CppOutputProject.vcxproj", WinPlayerVisualStudioProject.GetIl2CppProjectFileContents(visualStudioSourceFiles, il2CppProjectDir, cppCompileCommandLine, Il2CppConfig)));
 
