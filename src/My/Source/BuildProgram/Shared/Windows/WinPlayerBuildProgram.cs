@@ -105,25 +105,25 @@ namespace WinPlayerBuildProgram
             if (!PlayerBuildConfig.GenerateIdeProject)
                 return Array.Empty<NPath>();
 
-            var variationFolderFor = PlayerBuildConfig.PlayerPackage + "/Variations";
+            var variationsFolder = PlayerBuildConfig.PlayerPackage + "/Variations";
             var scriptingBackend = PlayerBuildConfig.UseIl2Cpp ? "il2cpp" : "mono";
             var playerType = WinPlayerBuildConfig.ServerPlayer ? "server" : "player";
 
             List<(NPath primaryConfig, NPath playerConfig)> configMapping = new()
             {
-                ("x86/Debug", $"{variationFolderFor}/win32_{playerType}_development_{scriptingBackend}"),
-                ("x86/Release", $"{variationFolderFor}/win32_{playerType}_development_{scriptingBackend}"),
-                ("x86/Master", $"{variationFolderFor}/win32_{playerType}_nondevelopment_{scriptingBackend}"),
-                ("x64/Debug", $"{variationFolderFor}/win64_{playerType}_development_{scriptingBackend}"),
-                ("x64/Release", $"{variationFolderFor}/win64_{playerType}_development_{scriptingBackend}"),
-                ("x64/Master", $"{variationFolderFor}/win64_{playerType}_nondevelopment_{scriptingBackend}"),
+                ("x86/Debug", $"{variationsFolder}/win32_{playerType}_development_{scriptingBackend}"),
+                ("x86/Release", $"{variationsFolder}/win32_{playerType}_development_{scriptingBackend}"),
+                ("x86/Master", $"{variationsFolder}/win32_{playerType}_nondevelopment_{scriptingBackend}"),
+                ("x64/Debug", $"{variationsFolder}/win64_{playerType}_development_{scriptingBackend}"),
+                ("x64/Release", $"{variationsFolder}/win64_{playerType}_development_{scriptingBackend}"),
+                ("x64/Master", $"{variationsFolder}/win64_{playerType}_nondevelopment_{scriptingBackend}"),
             };
 
             if (PlayerBuildConfig.UseIl2Cpp)
                 configMapping.AddRange(new (NPath, NPath)[]
                 {
-                    ("x86/MasterWithLTCG", $"{variationFolderFor}/win32_{playerType}_nondevelopment_{scriptingBackend}"),
-                    ("x64/MasterWithLTCG", $"{variationFolderFor}/win64_{playerType}_nondevelopment_{scriptingBackend}"),
+                    ("x86/MasterWithLTCG", $"{variationsFolder}/win32_{playerType}_nondevelopment_{scriptingBackend}"),
+                    ("x64/MasterWithLTCG", $"{variationsFolder}/win64_{playerType}_nondevelopment_{scriptingBackend}"),
                 });
 
             var visualStudioProjectDirectory = PlayerBuildConfig.PlayerPackage + "/Source/WindowsPlayer";
